@@ -16,8 +16,7 @@ static class PelberixLauncher
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "PelberixBot");
         string appsDir = Path.Combine(local, "app");
-        string version = Build.Id;
-        string current = Path.Combine(appsDir, version);
+        string current = Path.Combine(appsDir, Build.Id);
         try
         {
             Directory.CreateDirectory(appsDir);
